@@ -1,0 +1,23 @@
+namespace Domotica.Gazing
+{
+    using System.Runtime.CompilerServices;
+
+    public class GazeClickElapsedEventArgs : GazeClickEventArgs
+    {
+        private int _Elapsed;
+
+        /// <summary>
+        /// Elapsed is in milliseconds since the gaze settled. It is 0 after movement and equals the
+        /// dwell time when a click fires.
+        /// </summary>
+        internal GazeClickElapsedEventArgs(Gaze cameraMouse, int elapsed)
+            : base(cameraMouse)
+        {
+            _Elapsed = elapsed;
+        }
+        public int Elapsed
+        {
+            get { return _Elapsed; }
+        }
+    }
+}
