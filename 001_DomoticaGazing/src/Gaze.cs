@@ -457,9 +457,9 @@ namespace Domotica.Gazing
 
         /// <summary>
         /// Exponential smoothing toward the mapped point. With Smoothing 0.25, a previous X of 400
-        /// and a target of 800, the new X is 0.25*800 + 0.75*400 = 500, truncated to int. On a
-        /// rejected jump, the new point becomes the reference for the next comparison and no move
-        /// is reported.
+        /// and a target of 800, the new X is 0.25*800 + 0.75*400 = 500, truncated to int. Accepted
+        /// or not, the new point becomes the reference for the next comparison; a rejected jump
+        /// reports no move.
         /// </summary>
         private bool CalculateFacePosition()
         {
@@ -468,6 +468,7 @@ namespace Domotica.Gazing
                 PointF sp = Image2Screen(_FaceFeatureTracker.TrackingPoint);
                 float s = _Config.Smoothing;
                 _Position = new Point((int)(sp.X * s + Position.X * (1 - s)), (int)(sp.Y * s + Position.Y * (1 - s)));
+                _TrackingPoint = _FaceFeatureTracker.TrackingPoint;
                 return true;
             }
             else
@@ -525,6 +526,15 @@ namespace Domotica.Gazing
             _FaceInit = true;
             _RightEyeInit = true;
             _LeftEyeInit = true;
+        }
+
+        /// <summary>
+        /// Starts the full calibration of every screen's corners, unless a calibration has already
+        /// started.
+        /// </summary>
+        public void StartCalibration()
+        {
+            _Calibrator.Start();
         }
 
         /// <summary>
@@ -620,6 +630,7 @@ namespace Domotica.Gazing
         {
             get
             {
+                // Detection runs on first access only; later reads reuse the same list.
                 if (_Faces == null)
                 {
                     _Faces = FaceRecognizer.FindFaces(GrayImage);

@@ -2,6 +2,9 @@ namespace Domotica.Gazing
 {
     using System.Runtime.CompilerServices;
 
+    /// <summary>
+    /// Carries the dwell time so far, in milliseconds, toward a gaze click.
+    /// </summary>
     public class GazeClickElapsedEventArgs : GazeClickEventArgs
     {
         private int _Elapsed;

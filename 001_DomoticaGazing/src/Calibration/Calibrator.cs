@@ -50,8 +50,8 @@ namespace Domotica.Gazing.Calibration
         #region Main Process
 
         /// <summary>
-        /// Full calibration runs screens, then smoothing. _Started is never cleared here, so after
-        /// one start both Start and Quick return at once.
+        /// Full calibration runs screens, then smoothing, then the finish step. _Started is never
+        /// cleared here, so after one start both Start and Quick return at once.
         /// </summary>
         public void Start()
         {
@@ -66,7 +66,8 @@ namespace Domotica.Gazing.Calibration
             _Processors = new ProcessorList
                               {
                                   new ScreensProcessor(this),
-                                  new SmoothingProcessor(this)
+                                  new SmoothingProcessor(this),
+                                  new DoneProcessor(this)
                               };
             _Started = true;
         }

@@ -5,6 +5,9 @@ namespace Domotica.Gazing.Calibration
 {
 	#region class Process
 
+	/// <summary>
+	/// One step of a calibration script; DoProcess returns true when the step is done.
+	/// </summary>
 	abstract class Process
 	{
 		/// <summary>
@@ -19,6 +22,9 @@ namespace Domotica.Gazing.Calibration
 
 	#region ProcessList (list)
 
+	/// <summary>
+	/// Ordered calibration steps.
+	/// </summary>
 	class ProcessList : List<Process>
 	{
 	}
@@ -27,6 +33,9 @@ namespace Domotica.Gazing.Calibration
 
 	#region ProcessSetForm (class)
 
+	/// <summary>
+	/// Moves the calibration form instantly and finishes in one call.
+	/// </summary>
 	class ProcessSetForm : Process
 	{
 		private readonly System.Drawing.Point _Position;
@@ -46,6 +55,9 @@ namespace Domotica.Gazing.Calibration
 
 	#region ProcessSetFormTopText (class)
 
+	/// <summary>
+	/// Sets the top label and completes immediately.
+	/// </summary>
 	class ProcessSetFormTopText : Process
 	{
 		private readonly string _Text;
@@ -66,6 +78,9 @@ namespace Domotica.Gazing.Calibration
 	
 	#region ProcessSetFormMiddleText (class)
 
+	/// <summary>
+	/// Sets the middle label and completes immediately.
+	/// </summary>
 	class ProcessSetFormMiddleText : Process
 	{
 		private readonly string _Text;
@@ -86,6 +101,9 @@ namespace Domotica.Gazing.Calibration
 	
 	#region ProcessSetFormBottomText
 
+	/// <summary>
+	/// Sets the bottom label and completes immediately.
+	/// </summary>
 	class ProcessSetFormBottomText : Process
 	{
 		private readonly string _Text;
@@ -106,6 +124,9 @@ namespace Domotica.Gazing.Calibration
 
 	#region ProcessCursorShow
 
+	/// <summary>
+	/// Shows or hides the calibration form, completing immediately.
+	/// </summary>
 	class ProcessCursorShow : Process
 	{
 		private readonly bool _Show;
@@ -130,6 +151,9 @@ namespace Domotica.Gazing.Calibration
 
 	#region ProcessWait
 
+	/// <summary>
+	/// Completes once the given time has passed since its first DoProcess call.
+	/// </summary>
 	class ProcessWait : Process
 	{
 		private readonly int _Milliseconds;
@@ -159,6 +183,9 @@ namespace Domotica.Gazing.Calibration
 
 	#region ProcessGazeClick
 
+	/// <summary>
+	/// Waits until a gaze click arrives, then clears the bottom text.
+	/// </summary>
 	class ProcessGazeClick : Process
 	{
 		private bool _Clicked;
@@ -178,6 +205,9 @@ namespace Domotica.Gazing.Calibration
 			return _Clicked;
 		}
 
+		/// <summary>
+		/// The callback runs before the step is marked done, so it can record the tracking point.
+		/// </summary>
 		public override void OnGazeClick(GazeClickEventArgs e)
 		{
 			if (_Callback !=  null) _Callback(e);
@@ -197,14 +227,11 @@ namespace Domotica.Gazing.Calibration
 
 	#endregion
 
-	#region ProcessGazeClickCallBack
-
-	delegate void ProcessGazeClickCallBack(GazeClickEventArgs args);
-
-	#endregion
-
 	#region ProcessFormMove
 
+	/// <summary>
+	/// Slides the form to a target point over the given time.
+	/// </summary>
 	class ProcessFormMove : Process
 	{
 		private readonly int _Milliseconds;
