@@ -44,15 +44,20 @@ namespace Emgu.CV
         }
 
         /// <summary>
-        /// Half the size, each value the mean of a 2x2 block.
+        /// Half the size, blurred first by the 5-tap kernel 1 4 6 4 1 in each direction.
         /// </summary>
         public Plane Half()
         {
             int w = Math.Max(1, Width / 2), h = Math.Max(1, Height / 2);
+            var rows = new float[w * Height];
+            for (int y = 0; y < Height; y++)
+                for (int x = 0; x < w; x++)
+                    rows[y * w + x] = (At(2 * x - 2, y) + 4 * At(2 * x - 1, y) + 6 * At(2 * x, y) + 4 * At(2 * x + 1, y) + At(2 * x + 2, y)) / 16;
+            var blurred = new Plane(w, Height, rows);
             var values = new float[w * h];
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
-                    values[y * w + x] = (At(2 * x, 2 * y) + At(2 * x + 1, 2 * y) + At(2 * x, 2 * y + 1) + At(2 * x + 1, 2 * y + 1)) / 4;
+                    values[y * w + x] = (blurred.At(x, 2 * y - 2) + 4 * blurred.At(x, 2 * y - 1) + 6 * blurred.At(x, 2 * y) + 4 * blurred.At(x, 2 * y + 1) + blurred.At(x, 2 * y + 2)) / 16;
             return new Plane(w, h, values);
         }
     }

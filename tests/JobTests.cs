@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using Domotica.Gazing.Calibration;
+using Emgu.CV;
+using Emgu.CV.Structure;
+using Xunit;
+
+namespace Domotica.Gazing.Tests
+{
+    /// <summary>
+    /// One test for each job, through Gaze as a program uses it, on frames of the astronaut photo.
+    /// </summary>
+    public class JobTests : IDisposable
+    {
+        private Gaze _Gaze;
+
+        public JobTests()
+        {
+            Helpers.RemoveConfig();
+        }
+
+        public void Dispose()
+        {
+            if (_Gaze != null)
+            {
+                _Gaze.StopCapture();
+                _Gaze.Dispose();
+            }
+            Helpers.RemoveConfig();
+        }
+
+        private static void SaveConfig(bool mouseClicks)
+        {
+            new Config { MouseClickDwell = 500, MouseClicks = mouseClicks }.Save();
+        }
+
+        [Fact]
+        public void TrackingMovesThePositionMirroredWithTheFaceAndTheCursorFollows()
+        {
+            Helpers.WriteFrames(1.2, 0, 0, 3, 6, 9, 12);
+            _Gaze = new Gaze();
+            var moves = new List<Point>();
+            Image<Bgr, byte> frame = null;
+            _Gaze.FaceMove += (sender, e) => moves.Add(e.Position);
+            _Gaze.ImageProcessed += (sender, e) => frame = e.CurrentImage;
+            Helpers.Pump(() => moves.Count >= 6, 20000);
+
+            Assert.Equal(6, moves.Count);
+            Assert.Equal(320, frame.Width);
+            // The face moves left in the picture, so the gaze moves right on the screen.
+            // Each position comes from the points before the step, so it follows one frame late.
+            for (int i = 3; i < 6; i++)
+                Assert.True(moves[i].X > moves[i - 1].X + 20, string.Join(" ", moves));
+            var cursor = Helpers.Field<GazeCursorForm>(_Gaze, "_CameraCursor");
+            Assert.Equal(new Point(moves[5].X - cursor.Width / 2, moves[5].Y - cursor.Height / 2), cursor.Location);
+        }
+
+        [Fact]
+        public void DwellClickFiresAfterTheDwellOnlyWithMouseClicksOn()
+        {
+            foreach (bool mouseClicks in new[] { true, false })
+            {
+                SaveConfig(mouseClicks);
+                Helpers.WriteFrames(1.2, 0);
+                _Gaze = new Gaze();
+                int clicks = 0, elapsed = 0;
+                _Gaze.GazeClicked += (sender, e) => clicks++;
+                _Gaze.GazeClickedElapsed += (sender, e) => elapsed = Math.Max(elapsed, e.Elapsed);
+                Helpers.Pump(() => elapsed >= 500, 10000);
+                Helpers.Pump(() => false, 200);
+                _Gaze.StopCapture();
+
+                Assert.Equal(500, elapsed);
+                Assert.Equal(mouseClicks, clicks > 0);
+            }
+        }
+
+        [Fact]
+        public void EyeStateGoesClosedWhenTheEyePointsCloseUpAndReOpenAfter()
+        {
+            // Two textured bands, the lids, with a flat gap between them that closes from 34 to 18 pixels.
+            Func<int, Image<Gray, byte>> eye = shift =>
+            {
+                var random = new Random(1);
+                var bitmap = new Bitmap(100, 100);
+                using (var g = Graphics.FromImage(bitmap))
+                {
+                    g.Clear(Color.Gray);
+                    for (int y = 0; y < 16; y += 8)
+                        for (int x = 20; x < 80; x += 8)
+                        {
+                            int top = random.Next(256), bottom = random.Next(256);
+                            g.FillRectangle(new SolidBrush(Color.FromArgb(top, top, top)), x, 20 + shift + y, 8, 8);
+                            g.FillRectangle(new SolidBrush(Color.FromArgb(bottom, bottom, bottom)), x, 70 - shift + y, 8, 8);
+                        }
+                }
+                return new Image<Gray, byte>(bitmap);
+            };
+            var tracker = new FeatureTracker(eye(0), new Rectangle(18, 18, 64, 70));
+            var states = new List<EyeState>();
+            foreach (int shift in new[] { 0, 8, 0 })
+            {
+                Assert.True(tracker.Track(eye(shift)));
+                states.Add(tracker.CheckEyeStatus());
+            }
+            Assert.Equal("Open Closed ReOpen", string.Join(" ", states));
+        }
+
+        [Fact]
+        public void QuickCalibrationSetsTheOffsetFromTheDwellClick()
+        {
+            SaveConfig(true);
+            Helpers.WriteFrames(1.2, 0);
+            _Gaze = new Gaze();
+            var clicks = new List<Point>();
+            _Gaze.GazeClicked += (sender, e) => clicks.Add(e.Position);
+            var config = Helpers.Field<Config>(_Gaze, "_Config");
+            Helpers.Pump(() => config.Calibrated, 15000);
+
+            Assert.True(config.Calibrated);
+            Point center = new Point(Screen.PrimaryScreen.Bounds.X + Screen.PrimaryScreen.Bounds.Width / 2, Screen.PrimaryScreen.Bounds.Y + Screen.PrimaryScreen.Bounds.Height / 2);
+            Assert.Equal(new Size(center.X - clicks[0].X, center.Y - clicks[0].Y), config.ScreenOffset);
+        }
+
+        [Fact]
+        public void FullCalibrationWalksTheCornersAndRecordsTheirTrackPoints()
+        {
+            SaveConfig(true);
+            Helpers.WriteFrames(1.2, 0);
+            _Gaze = new Gaze();
+            _Gaze.StartCalibration();
+            var calibrator = Helpers.Field<Calibrator>(_Gaze, "_Calibrator");
+            var config = Helpers.Field<Config>(_Gaze, "_Config");
+            var places = new HashSet<Point>();
+            var texts = new HashSet<string>();
+            Helpers.Pump(() =>
+            {
+                places.Add(calibrator.Form.Location);
+                texts.Add(Helpers.Field<Label>(calibrator.Form, "_TopText").Text);
+                return config.Calibrated;
+            }, 30000);
+
+            Assert.True(config.Calibrated);
+            CalibratorScreen screen = calibrator.ScreenList[0];
+            Assert.Contains(screen.TopLeft(calibrator.Form), places);
+            Assert.Contains(screen.BottomRight(calibrator.Form), places);
+            Assert.NotEqual(PointF.Empty, screen.TrackPointTopLeft);
+            Assert.NotEqual(PointF.Empty, screen.TrackPointBottomRight);
+            Assert.Contains("Calibration Finished", texts);
+            Assert.False(calibrator.Form.Visible);
+        }
+
+        [Fact]
+        public void SettingsDialogSavesOnOkOnlyAndAnUnreadableFileLoadsAsNull()
+        {
+            var config = new Config { CameraNumber = 2, Smoothing = 0.5f, HorizontalGain = 4f, VerticalGain = 8f, ReverseHorizon = true, MouseClicks = false, MouseClickRadius = 40f, MouseClickDwell = 1500 };
+            foreach (bool ok in new[] { false, true })
+            {
+                var form = new ConfigForm();
+                form.SetConfig(config);
+                form.Shown += (sender, e) =>
+                {
+                    form.Controls[0].Controls.OfType<CheckBox>().First().Checked = false;
+                    (ok ? form.AcceptButton : form.CancelButton).PerformClick();
+                };
+                Assert.Equal(ok ? DialogResult.OK : DialogResult.Cancel, form.ShowDialog());
+                Assert.Same(config, form.GetConfig());
+                Assert.Equal(!ok, config.ReverseHorizon);
+            }
+
+            Config loaded = Config.Load();
+            Assert.False(loaded.Calibrated);
+            Assert.Equal(new object[] { 2, 0.5f, 4f, 8f, false, false, 40f, 1500 },
+                new object[] { loaded.CameraNumber, loaded.Smoothing, loaded.HorizontalGain, loaded.VerticalGain, loaded.ReverseHorizon, loaded.MouseClicks, loaded.MouseClickRadius, loaded.MouseClickDwell });
+
+            System.IO.File.WriteAllText(Helpers.ConfigFile, "not a config");
+            Assert.Null(Config.Load());
+        }
+
+        [Fact]
+        public void DetectionFindsOneFaceWithBothEyesAndNoneOnABlankFrame()
+        {
+            string faceFrames = Helpers.WriteFrames(1.0, 0);
+            string blankFrames = Helpers.WriteFrames(0, 0);
+            Func<string, FaceList> find = folder =>
+            {
+                var gray = new Image<Bgr, byte>(new Bitmap(System.IO.Path.Combine(folder, "frame000.png"))).Convert<Gray, byte>();
+                gray._EqualizeHist();
+                return FaceRecognizer.FindFaces(gray);
+            };
+
+            FaceList faces = find(faceFrames);
+            Assert.Single(faces);
+            Rectangle face = faces[0].Rectangle;
+            Assert.InRange(face.Width, 80, 120);
+            Assert.True(new Rectangle(face.X, face.Y + face.Height / 5, face.Width / 2, face.Height * 2 / 5).Contains(faces[0].RightEye.Rectangle));
+            Assert.True(new Rectangle(face.X + face.Width / 2, face.Y + face.Height / 5, face.Width / 2, face.Height * 2 / 5).Contains(faces[0].LeftEye.Rectangle));
+            Assert.Empty(find(blankFrames));
+        }
+    }
+}
