@@ -14,16 +14,15 @@ namespace Domotica.Gazing.Example
         static void Main(string[] args)
         {
             var form = new Form { Text = "Domotica.Gazing", ClientSize = new System.Drawing.Size(320, 240) };
-            var picture = new PictureBox { Dock = DockStyle.Fill };
-            form.Controls.Add(picture);
 
             var gaze = new Gaze();
             gaze.ImageProcessed += (sender, e) =>
             {
                 if (e.CurrentImage != null)
                 {
-                    var old = picture.Image;
-                    picture.Image = e.CurrentImage.ToBitmap();
+                    var old = form.BackgroundImage;
+                    form.BackgroundImage = e.CurrentImage.ToBitmap();
+                    form.Refresh();
                     if (old != null) old.Dispose();
                 }
             };
