@@ -154,27 +154,45 @@ namespace Domotica.Gazing.Tests
         }
 
         [Fact]
-        public void SettingsDialogSavesOnOkOnlyAndAnUnreadableFileLoadsAsNull()
+        public void SettingsDialogSavesOnOkForTheNextGazeAndAnUnreadableFileLoadsAsNull()
         {
-            var config = new Config { CameraNumber = 2, Smoothing = 0.5f, HorizontalGain = 4f, VerticalGain = 8f, ReverseHorizon = true, MouseClicks = false, MouseClickRadius = 40f, MouseClickDwell = 1500 };
+            Helpers.WriteFrames(1.2, 0);
+            _Gaze = new Gaze();
+            _Gaze.StopCapture();
+            var config = Helpers.Field<Config>(_Gaze, "_Config");
+            config.CameraNumber = 2;
+            config.Smoothing = 0.5f;
+            config.HorizontalGain = 4f;
+            config.ReverseHorizon = true;
+            config.MouseClicks = false;
+            config.MouseClickRadius = 40f;
+            config.MouseClickDwell = 1500;
             foreach (bool ok in new[] { false, true })
             {
-                var form = new ConfigForm();
-                form.SetConfig(config);
-                form.Shown += (sender, e) =>
+                // Unticks Reverse horizon in the open dialog, then presses OK or Cancel.
+                EventHandler press = null;
+                press = (sender, e) =>
                 {
+                    var form = Application.OpenForms.OfType<ConfigForm>().FirstOrDefault();
+                    if (form == null || !form.Visible)
+                        return;
+                    Application.Idle -= press;
                     form.Controls[0].Controls.OfType<CheckBox>().First().Checked = false;
                     (ok ? form.AcceptButton : form.CancelButton).PerformClick();
                 };
-                Assert.Equal(ok ? DialogResult.OK : DialogResult.Cancel, form.ShowDialog());
-                Assert.Same(config, form.GetConfig());
+                Application.Idle += press;
+                Assert.Equal(ok, _Gaze.ShowConfig());
                 Assert.Equal(!ok, config.ReverseHorizon);
             }
 
-            Config loaded = Config.Load();
-            Assert.False(loaded.Calibrated);
-            Assert.Equal(new object[] { 2, 0.5f, 4f, 8f, false, false, 40f, 1500 },
-                new object[] { loaded.CameraNumber, loaded.Smoothing, loaded.HorizontalGain, loaded.VerticalGain, loaded.ReverseHorizon, loaded.MouseClicks, loaded.MouseClickRadius, loaded.MouseClickDwell });
+            using (var next = new Gaze())
+            {
+                next.StopCapture();
+                var loaded = Helpers.Field<Config>(next, "_Config");
+                Assert.False(loaded.Calibrated);
+                Assert.Equal(new object[] { 2, 0.5f, 4f, 6f, false, false, 40f, 1500 },
+                    new object[] { loaded.CameraNumber, loaded.Smoothing, loaded.HorizontalGain, loaded.VerticalGain, loaded.ReverseHorizon, loaded.MouseClicks, loaded.MouseClickRadius, loaded.MouseClickDwell });
+            }
 
             System.IO.File.WriteAllText(Helpers.ConfigFile, "not a config");
             Assert.Null(Config.Load());

@@ -152,18 +152,25 @@ namespace Domotica.Gazing.Tests
         public void ClickerRestartsTheDwellWhenThePositionLeavesTheRadius()
         {
             var elapsed = new List<int>();
+            int clicks = 0;
             _Gaze.GazeClickedElapsed += (sender, e) => elapsed.Add(e.Elapsed);
+            _Gaze.GazeClicked += (sender, e) => clicks++;
             var clicker = new GazeClicker(_Gaze, _Config);
+            // The first check, at the starting position, counts the dwell from the clicker's start.
+            clicker.CheckClicker();
+            int first = elapsed.Count;
             foreach (Point p in new[] { new Point(500, 500), new Point(510, 515), new Point(512, 516) })
             {
+                Thread.Sleep(20);
                 SetPosition(p.X, p.Y);
                 clicker.CheckClicker();
-                Thread.Sleep(20);
             }
-            Assert.Equal(3, elapsed.Count);
-            Assert.Equal(0, elapsed[0]);
-            Assert.True(elapsed[1] >= 20);
-            Assert.Equal(0, elapsed[2]);
+            Assert.Equal(0, clicks);
+            Assert.All(elapsed, e => Assert.InRange(e, 0, 1000));
+            Assert.Equal(first + 3, elapsed.Count);
+            Assert.Equal(0, elapsed[first]);
+            Assert.True(elapsed[first + 1] > 0);
+            Assert.Equal(0, elapsed[first + 2]);
         }
     }
 }

@@ -21,6 +21,7 @@ namespace Domotica.Gazing
         {
             _Gaze = gaze;
             _Config = config;
+            _LastMove = DateTime.Now;
         }
 
         /// <summary>
