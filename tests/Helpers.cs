@@ -21,7 +21,7 @@ namespace Domotica.Gazing.Tests
         /// <summary>
         /// Writes one 320x240 frame per shift into a new folder that CAPTURE_FRAMES then names: cut
         /// from the astronaut photo grown by scale, each shift moving the cut right and so the face
-        /// left. A null picture gives blank frames.
+        /// left. A scale of 0 gives blank grey frames.
         /// </summary>
         public static string WriteFrames(double scale, params int[] shifts)
         {

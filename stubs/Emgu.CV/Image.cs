@@ -92,31 +92,15 @@ namespace Emgu.CV
             return gray;
         }
 
+        /// <summary>
+        /// The region of interest in grey, the one conversion the project makes.
+        /// </summary>
         public Image<TOtherColor, TOtherDepth> Convert<TOtherColor, TOtherDepth>()
             where TOtherColor : struct, IColor
             where TOtherDepth : struct
         {
-            return Copy(new Rectangle(Point.Empty, Roi().Size)).CopyAs<TOtherColor, TOtherDepth>();
-        }
-
-        private Image<TOtherColor, TOtherDepth> CopyAs<TOtherColor, TOtherDepth>()
-            where TOtherColor : struct, IColor
-            where TOtherDepth : struct
-        {
-            var result = new Image<TOtherColor, TOtherDepth>(_Width, _Height);
-            if (result._Channels == _Channels)
-            {
-                Array.Copy(_Data, result._Data, _Data.Length);
-            }
-            else if (result._Channels == 1)
-            {
-                Array.Copy(GrayRegion(), result._Data, result._Data.Length);
-            }
-            else
-            {
-                for (int i = 0; i < _Data.Length; i++)
-                    result._Data[i * 3] = result._Data[i * 3 + 1] = result._Data[i * 3 + 2] = _Data[i];
-            }
+            var result = new Image<TOtherColor, TOtherDepth>(Width, Height);
+            Array.Copy(GrayRegion(), result._Data, result._Data.Length);
             return result;
         }
 

@@ -35,11 +35,6 @@ namespace Emgu.CV.Structure
     {
         public double Intensity;
 
-        public Gray(double intensity)
-        {
-            Intensity = intensity;
-        }
-
         public int Dimension { get { return 1; } }
         public double[] Values { get { return new[] { Intensity }; } }
     }
@@ -73,7 +68,6 @@ namespace Emgu.CV.CvEnum
 {
     public enum HAAR_DETECTION_TYPE
     {
-        DEFAULT = 0,
         DO_CANNY_PRUNING = 1
     }
 }
