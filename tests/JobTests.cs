@@ -32,11 +32,6 @@ namespace Domotica.Gazing.Tests
             Helpers.RemoveConfig();
         }
 
-        private static void SaveConfig(bool mouseClicks)
-        {
-            new Config { MouseClickDwell = 500, MouseClicks = mouseClicks }.Save();
-        }
-
         [Fact]
         public void TrackingMovesThePositionMirroredWithTheFaceAndTheCursorFollows()
         {
@@ -63,7 +58,7 @@ namespace Domotica.Gazing.Tests
         {
             foreach (bool mouseClicks in new[] { true, false })
             {
-                SaveConfig(mouseClicks);
+                new Config { MouseClickDwell = 500, MouseClicks = mouseClicks }.Save();
                 Helpers.WriteFrames(1.2, 0);
                 _Gaze = new Gaze();
                 int clicks = 0, elapsed = 0;
@@ -112,7 +107,8 @@ namespace Domotica.Gazing.Tests
         [Fact]
         public void QuickCalibrationSetsTheOffsetFromTheDwellClick()
         {
-            SaveConfig(true);
+            // A dwell over one second, so the step must wait for the click itself.
+            new Config { MouseClickDwell = 1500 }.Save();
             Helpers.WriteFrames(1.2, 0);
             _Gaze = new Gaze();
             var clicks = new List<Point>();
@@ -128,12 +124,13 @@ namespace Domotica.Gazing.Tests
         [Fact]
         public void FullCalibrationWalksTheCornersAndRecordsTheirTrackPoints()
         {
-            SaveConfig(true);
+            // No saved settings: a new config starts out calibrated.
             Helpers.WriteFrames(1.2, 0);
             _Gaze = new Gaze();
-            _Gaze.StartCalibration();
             var calibrator = Helpers.Field<Calibrator>(_Gaze, "_Calibrator");
             var config = Helpers.Field<Config>(_Gaze, "_Config");
+            config.MouseClickDwell = 500;
+            _Gaze.StartCalibration();
             var places = new HashSet<Point>();
             var texts = new HashSet<string>();
             Helpers.Pump(() =>

@@ -50,12 +50,14 @@ namespace Domotica.Gazing.Calibration
         #region Main Process
 
         /// <summary>
-        /// Full calibration runs screens, then smoothing, then the finish step. _Started is never
-        /// cleared here, so after one start both Start and Quick return at once.
+        /// Full calibration runs screens, then smoothing, then the finish step, with the config
+        /// uncalibrated until Finish. _Started is never cleared here, so after one start both Start
+        /// and Quick return at once.
         /// </summary>
         public void Start()
         {
             if (_Started) return;
+            _Config.Calibrated = false;
             MakeScreenList();
             Application.Idle += Process;
 

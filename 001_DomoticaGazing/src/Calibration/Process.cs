@@ -216,12 +216,8 @@ namespace Domotica.Gazing.Calibration
 
 		public override void OnGazeClickElapsed(GazeClickElapsedEventArgs e, Calibrator calibrator)
 		{
-			// Shows whole seconds elapsed; a dwell over one second completes the step just like a
-			// click.
+			// Shows whole seconds elapsed; 2500 ms shows as 2.
 			calibrator.Form.SetMiddleText((e.Elapsed / 1000).ToString());
-			if (e.Elapsed > 1000) {
-				_Clicked = true;
-			}
 		}
 	}
 
