@@ -37,7 +37,7 @@ namespace Domotica.Gazing.Tests
                         using (var g = Graphics.FromImage(frame))
                         {
                             if (scale > 0)
-                                g.DrawImage(grown, new Rectangle(0, 0, 320, 240), new Rectangle((int)(85 * scale) + shifts[i], (int)(20 * scale), 320, 240), GraphicsUnit.Pixel);
+                                g.DrawImage(grown, new Rectangle(0, 0, 320, 240), new Rectangle((int)(100 * scale) + shifts[i], (int)(35 * scale), 320, 240), GraphicsUnit.Pixel);
                             else
                                 g.Clear(Color.Gray);
                         }

@@ -74,34 +74,29 @@ namespace Domotica.Gazing.Tests
         }
 
         [Fact]
-        public void EyeStateGoesClosedWhenTheEyePointsCloseUpAndReOpenAfter()
+        public void EyeStatesGoClosedWhileTheEyeBandIsSqueezedAndReOpenAfter()
         {
-            // Two textured bands, the lids, with a flat gap between them that closes from 34 to 18 pixels.
-            Func<int, Image<Gray, byte>> eye = shift =>
+            string folder = Helpers.WriteFrames(1.7, 0, 0, 0, 0, 0, 0, 0);
+            // Frames 3 to 5 squeeze the band across both eyes to 88 % of its height, as in a blink.
+            for (int i = 3; i < 6; i++)
             {
-                var random = new Random(1);
-                var bitmap = new Bitmap(100, 100);
-                using (var g = Graphics.FromImage(bitmap))
-                {
-                    g.Clear(Color.Gray);
-                    for (int y = 0; y < 16; y += 8)
-                        for (int x = 20; x < 80; x += 8)
-                        {
-                            int top = random.Next(256), bottom = random.Next(256);
-                            g.FillRectangle(new SolidBrush(Color.FromArgb(top, top, top)), x, 20 + shift + y, 8, 8);
-                            g.FillRectangle(new SolidBrush(Color.FromArgb(bottom, bottom, bottom)), x, 70 - shift + y, 8, 8);
-                        }
-                }
-                return new Image<Gray, byte>(bitmap);
-            };
-            var tracker = new FeatureTracker(eye(0), new Rectangle(18, 18, 64, 70));
-            var states = new List<EyeState>();
-            foreach (int shift in new[] { 0, 8, 0 })
-            {
-                Assert.True(tracker.Track(eye(shift)));
-                states.Add(tracker.CheckEyeStatus());
+                string file = System.IO.Path.Combine(folder, string.Format("frame{0:000}.png", i));
+                Bitmap frame;
+                using (var saved = new Bitmap(file))
+                    frame = new Bitmap(saved);
+                using (var band = frame.Clone(new Rectangle(140, 80, 150, 70), frame.PixelFormat))
+                using (var g = Graphics.FromImage(frame))
+                    g.DrawImage(band, new Rectangle(140, 84, 150, 62));
+                frame.Save(file);
             }
-            Assert.Equal("Open Closed ReOpen", string.Join(" ", states));
+            _Gaze = new Gaze();
+            var states = new List<string>();
+            _Gaze.FaceMove += (sender, e) => states.Add(e.LeftEyeState + " " + e.RightEyeState);
+            Helpers.Pump(() => states.Count >= 14, 20000);
+
+            // Each state once, in order, for both eyes together.
+            var steps = states.Where((state, i) => i == 0 || state != states[i - 1]).Take(4);
+            Assert.Equal("Unknown Unknown,Open Open,Closed Closed,ReOpen ReOpen", string.Join(",", steps));
         }
 
         [Fact]

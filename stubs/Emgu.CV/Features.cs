@@ -194,9 +194,10 @@ namespace Emgu.CV
     {
         /// <summary>
         /// Pyramidal Lucas-Kanade: each point is followed from prev to curr over level extra
-        /// pyramid levels, coarse to fine, iterating on each until the criteria stop it. status is
-        /// 0 for a point that left the image or whose window has no usable gradient; trackError is
-        /// the sum of absolute grey differences between its window in prev and in curr.
+        /// pyramid levels, coarse to fine, iterating on each until the criteria stop it, over a
+        /// window reaching winSize from the point on each side. status is 0 for a point that left
+        /// the image or whose window has no usable gradient; trackError is the square root of the
+        /// sum of squared grey differences between its window in prev and in curr.
         /// </summary>
         public static void PyrLK(Image<Gray, byte> prev, Image<Gray, byte> curr, PointF[] prevFeatures, Size winSize, int level, MCvTermCriteria criteria, out PointF[] currFeature, out byte[] status, out float[] trackError)
         {
@@ -207,7 +208,7 @@ namespace Emgu.CV
                 prevPyramid.Add(prevPyramid[l - 1].Half());
                 currPyramid.Add(currPyramid[l - 1].Half());
             }
-            int hw = winSize.Width / 2, hh = winSize.Height / 2;
+            int hw = winSize.Width, hh = winSize.Height;
             int count = (2 * hw + 1) * (2 * hh + 1);
             currFeature = new PointF[prevFeatures.Length];
             status = new byte[prevFeatures.Length];
@@ -274,8 +275,11 @@ namespace Emgu.CV
                 float error = 0;
                 for (int j = -hh; j <= hh; j++)
                     for (int i = -hw; i <= hw; i++)
-                        error += Math.Abs(I0.Sample(prevFeatures[n].X + i, prevFeatures[n].Y + j) - J0.Sample(p.X + i, p.Y + j));
-                trackError[n] = error;
+                    {
+                        float diff = I0.Sample(prevFeatures[n].X + i, prevFeatures[n].Y + j) - J0.Sample(p.X + i, p.Y + j);
+                        error += diff * diff;
+                    }
+                trackError[n] = (float)Math.Sqrt(error);
             }
         }
     }

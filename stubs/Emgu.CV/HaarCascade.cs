@@ -66,7 +66,8 @@ namespace Emgu.CV
         /// <summary>
         /// Runs the cascade over every window from the larger of minSize and the cascade's window up
         /// to the region of interest, growing by scaleFactor, and groups overlapping hits: a group
-        /// of more than minNeighbors hits is reported once, as the average of its rectangles.
+        /// of more than minNeighbors hits is reported once, as the average of its rectangles, unless
+        /// it lies inside a stronger one.
         /// DO_CANNY_PRUNING skips windows with few edge pixels.
         /// </summary>
         public MCvAvgComp[][] DetectHaarCascade(HaarCascade haarObj, double scaleFactor, int minNeighbors, HAAR_DETECTION_TYPE flag, Size minSize)
@@ -199,7 +200,8 @@ namespace Emgu.CV
         }
 
         /// <summary>
-        /// Joins rectangles whose sides all lie within a fifth of their mean size of each other.
+        /// Joins rectangles whose sides all lie within a fifth of their mean size of each other, and
+        /// drops small groups inside bigger ones.
         /// </summary>
         private static MCvAvgComp[] Group(List<Rectangle> hits, int minNeighbors)
         {
@@ -217,13 +219,20 @@ namespace Emgu.CV
                         parent[root(i)] = root(j);
                 }
             }
-            return Enumerable.Range(0, hits.Count).GroupBy(root).Where(g => g.Count() > minNeighbors).Select(g => new MCvAvgComp
+            MCvAvgComp[] groups = Enumerable.Range(0, hits.Count).GroupBy(root).Where(g => g.Count() > minNeighbors).Select(g => new MCvAvgComp
             {
                 rect = new Rectangle(
                     (int)Math.Round(g.Average(i => hits[i].X)), (int)Math.Round(g.Average(i => hits[i].Y)),
                     (int)Math.Round(g.Average(i => hits[i].Width)), (int)Math.Round(g.Average(i => hits[i].Height))),
                 neighbors = g.Count()
             }).ToArray();
+            // A group inside another one widened by a fifth of its width is dropped when the other
+            // has more hits than both 3 and this one, or this one has fewer than 3.
+            return groups.Where((a, i) => !groups.Where((b, j) => j != i).Any(b =>
+            {
+                int d = (int)Math.Round(b.rect.Width * 0.2);
+                return Rectangle.Inflate(b.rect, d, d).Contains(a.rect) && (b.neighbors > Math.Max(3, a.neighbors) || a.neighbors < 3);
+            })).ToArray();
         }
     }
 }
