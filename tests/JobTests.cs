@@ -39,8 +39,9 @@ namespace Domotica.Gazing.Tests
             _Gaze = new Gaze();
             var moves = new List<Point>();
             Image<Bgr, byte> frame = null;
+            int images = 0;
             _Gaze.FaceMove += (sender, e) => moves.Add(e.Position);
-            _Gaze.ImageProcessed += (sender, e) => frame = e.CurrentImage;
+            _Gaze.ImageProcessed += (sender, e) => { frame = e.CurrentImage; images++; };
             Helpers.Pump(() => moves.Count >= 6, 20000);
 
             Assert.Equal(6, moves.Count);
@@ -51,6 +52,38 @@ namespace Domotica.Gazing.Tests
                 Assert.True(moves[i].X > moves[i - 1].X + 20, string.Join(" ", moves));
             var cursor = Helpers.Field<GazeCursorForm>(_Gaze, "_CameraCursor");
             Assert.Equal(new Point(moves[5].X - cursor.Width / 2, moves[5].Y - cursor.Height / 2), cursor.Location);
+
+            // Disposed while capturing: no frame is handled after, and the cursor is gone.
+            _Gaze.Dispose();
+            int handled = images;
+            Helpers.Pump(() => false, 200);
+            Assert.Equal(handled, images);
+            Assert.True(cursor.IsDisposed);
+        }
+
+        [Fact]
+        public void WithoutACameraTheErrorIsShownAndIdleTicksHandleNoFrame()
+        {
+            Environment.SetEnvironmentVariable("CAPTURE_FRAMES", null);
+            // Closes the message box that shows the camera error.
+            EventHandler close = (sender, e) =>
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => !(f is GazeCursorForm)).ToList())
+                    box.Close();
+            };
+            Application.Idle += close;
+            try
+            {
+                _Gaze = new Gaze();
+            }
+            finally
+            {
+                Application.Idle -= close;
+            }
+            int images = 0;
+            _Gaze.ImageProcessed += (sender, e) => { Assert.Null(e.CurrentImage); images++; };
+            Helpers.Pump(() => images >= 3, 2000);
+            Assert.Equal(3, images);
         }
 
         [Fact]
@@ -136,6 +169,8 @@ namespace Domotica.Gazing.Tests
             }, 30000);
 
             Assert.True(config.Calibrated);
+            Assert.Equal(new[] { CalibrationState.Screens, CalibrationState.Smoothing, CalibrationState.Done },
+                Helpers.Field<ProcessorList>(calibrator, "_Processors").Select(p => p.State).ToArray());
             CalibratorScreen screen = calibrator.ScreenList[0];
             Assert.Contains(screen.TopLeft(calibrator.Form), places);
             Assert.Contains(screen.BottomRight(calibrator.Form), places);

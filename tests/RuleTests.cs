@@ -69,6 +69,28 @@ namespace Domotica.Gazing.Tests
         }
 
         [Fact]
+        public void ScreenBoundsSpanScreensStackedOneUnderTheOther()
+        {
+            // Mono keeps the screens in Screen.all_screens: a second one is put under the first.
+            var field = typeof(Screen).GetField("all_screens", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var saved = field.GetValue(null);
+            Func<bool, Rectangle, Screen> screen = (primary, bounds) => (Screen)Activator.CreateInstance(typeof(Screen),
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { primary, "test", bounds, bounds }, null);
+            field.SetValue(null, new[] { screen(true, new Rectangle(0, 0, 1280, 1024)), screen(false, new Rectangle(100, 1024, 1024, 768)) });
+            try
+            {
+                var config = new Config();
+                Assert.Equal(new Rectangle(0, 0, 1280, 1792), config.ScreenBounds);
+                Assert.Equal(new Size(1280, 1792), config.ScreenSize);
+                Assert.Equal(new PointF(640, 896), config.ScreenMiddle);
+            }
+            finally
+            {
+                field.SetValue(null, saved);
+            }
+        }
+
+        [Fact]
         public void TrackPointJumpsOfMoreThan35PixelsAreRejected()
         {
             Func<PointF, PointF, bool> limit = (cur, last) => (bool)Helpers.Call(_Gaze, "LimitTrackpointDelta", cur, last);

@@ -232,8 +232,10 @@ namespace Domotica.Gazing
 
         public void Dispose()
         {
+            StopCapture();
             if (_Capture != null) _Capture.Dispose();
             if (_Camera != null) _Camera.Dispose();
+            _CameraCursor.Close();
         }
 
         /// <summary>
@@ -283,14 +285,14 @@ namespace Domotica.Gazing
         }
 
         /// <summary>
-        /// Returns null when the camera delivers no image.
+        /// Returns null when the camera could not be opened or delivers no image.
         /// </summary>
         private Image<Bgr, byte> ProcessCapture()
         {
             Image<Bgr, byte> image = null;
 
             if (UseCapture)
-                image = _Capture.QueryFrame();
+                image = _Capture == null ? null : _Capture.QueryFrame();
             else
             {
                 Bitmap current = _Camera.GetCurrentImage();
@@ -564,7 +566,7 @@ namespace Domotica.Gazing
 
         /// <summary>
         /// The Capture path shows a NullReferenceException in a message box and leaves _Capture
-        /// null. The Camera path uses a fixed 320x240 capture size.
+        /// null, so no frame is read. The Camera path uses a fixed 320x240 capture size.
         /// </summary>
         private void Initialize()
         {

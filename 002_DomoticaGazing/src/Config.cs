@@ -143,13 +143,13 @@ namespace Domotica.Gazing
 
             foreach (var screen in Screen.AllScreens)
             {
-                left = Math.Min(screen.Bounds.Bottom, left);
-                right = Math.Max(screen.Bounds.Top, right);
-                top = Math.Min(screen.Bounds.Left, top);
-                bottom = Math.Max(screen.Bounds.Right, bottom);
+                left = Math.Min(screen.Bounds.Left, left);
+                right = Math.Max(screen.Bounds.Right, right);
+                top = Math.Min(screen.Bounds.Top, top);
+                bottom = Math.Max(screen.Bounds.Bottom, bottom);
             }
 
-            return new Rectangle(top, right, bottom - top, left - right);
+            return new Rectangle(left, top, right - left, bottom - top);
         }
     }
 }

@@ -5,7 +5,7 @@ namespace Domotica.Gazing.Calibration
     class DoneProcessor : Processor
     {
         public DoneProcessor(Calibrator calibrator)
-            : base(calibrator, CalibrationState.Smoothing)
+            : base(calibrator, CalibrationState.Done)
         {
         }
 

@@ -5,7 +5,7 @@ namespace Domotica.Gazing.Calibration
     class ScreensProcessor : Processor
     {
         public ScreensProcessor(Calibrator calibrator)
-            : base(calibrator, CalibrationState.Smoothing)
+            : base(calibrator, CalibrationState.Screens)
         {
         }
 
