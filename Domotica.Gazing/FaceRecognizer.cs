@@ -39,35 +39,35 @@ namespace Domotica.Gazing
 
                 // Band starts 20% down the face and is 40% tall; a 100x100 face gives a band from
                 // y+20 to y+60.
-                int leftSpace = face.rect.Height * 2 / 10;
+                int bandTop = face.rect.Height * 2 / 10;
 
-                int topHeight = face.rect.Width / 2;
+                int halfWidth = face.rect.Width / 2;
 
                 // The face's left half in the image is the person's right eye, as the camera
                 // mirrors the view.
-                Rectangle topLeft = new Rectangle(face.rect.X, face.rect.Y + leftSpace, topHeight, leftSpace * 2);
-                Rectangle topRight = new Rectangle(face.rect.X + topHeight, face.rect.Y + leftSpace, topHeight, leftSpace * 2);
+                Rectangle topLeft = new Rectangle(face.rect.X, face.rect.Y + bandTop, halfWidth, bandTop * 2);
+                Rectangle topRight = new Rectangle(face.rect.X + halfWidth, face.rect.Y + bandTop, halfWidth, bandTop * 2);
 
 
 
                 foreach (MCvAvgComp itemRect in detectedEye[0])
                 {
-                    Rectangle scr = itemRect.rect;
+                    Rectangle inFace = itemRect.rect;
                     // Shifts the eye back into full frame coordinates so it can be tested against
                     // the band rectangles.
-                    Rectangle src = new Rectangle(scr.X + face.rect.X, scr.Y + face.rect.Y, scr.Width, scr.Height);
+                    Rectangle inFrame = new Rectangle(inFace.X + face.rect.X, inFace.Y + face.rect.Y, inFace.Width, inFace.Height);
                     EyePosition position = EyePosition.Unknown;
                     // An eye must lie wholly inside one half; one straddling the middle or outside
                     // the band stays Unknown.
-                    if (topLeft.Contains(src))
+                    if (topLeft.Contains(inFrame))
                     {
                         position = EyePosition.Right;
                     }
-                    else if (topRight.Contains(src))
+                    else if (topRight.Contains(inFrame))
                     {
                         position = EyePosition.Left;
                     }
-                    var eye = new Eye(src, position);
+                    var eye = new Eye(inFrame, position);
                     f.Eyes.Add(eye);
                 }
             }
