@@ -13,8 +13,8 @@ namespace Domotica.Gazing
         /// Elapsed is in milliseconds since the gaze settled. It is 0 after movement and equals the
         /// dwell time when a click fires.
         /// </summary>
-        internal GazeClickElapsedEventArgs(Gaze cameraMouse, int elapsed)
-            : base(cameraMouse)
+        internal GazeClickElapsedEventArgs(Gaze gaze, int elapsed)
+            : base(gaze)
         {
             _Elapsed = elapsed;
         }

@@ -12,11 +12,11 @@ namespace Domotica.Gazing
         private readonly EyeState _LeftEyeState;
         private readonly EyeState _RightEyeState;
 
-        internal GazeEventArgs(Gaze cameraMouse)
+        internal GazeEventArgs(Gaze gaze)
         {
-            _LeftEyeState = cameraMouse.LeftEyeStatus;
-            _RightEyeState = cameraMouse.RightEyeStatus;
-            _Position = cameraMouse.Position;
+            _LeftEyeState = gaze.LeftEyeStatus;
+            _RightEyeState = gaze.RightEyeStatus;
+            _Position = gaze.Position;
         }
 
         public Point Position { get { return _Position; } }
@@ -34,10 +34,10 @@ namespace Domotica.Gazing
         private readonly Point _Position;
         private readonly PointF _TrackingPoint;
 
-        internal GazeClickEventArgs(Gaze cameraMouse)
+        internal GazeClickEventArgs(Gaze gaze)
         {
-            _TrackingPoint = cameraMouse.TrackingPoint;
-            _Position = cameraMouse.Position;
+            _TrackingPoint = gaze.TrackingPoint;
+            _Position = gaze.Position;
         }
 
         public Point Position { get { return _Position; } }

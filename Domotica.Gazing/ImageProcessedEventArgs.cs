@@ -9,9 +9,9 @@ namespace Domotica.Gazing
         /// Holds the frame reference current at construction. Later frames replace
         /// Gaze.CurrentImage but not this value.
         /// </summary>
-        internal ImageProcessedEventArgs(Gaze cameraMouse)
+        internal ImageProcessedEventArgs(Gaze gaze)
         {
-            _CurrentImage = cameraMouse.CurrentImage;
+            _CurrentImage = gaze.CurrentImage;
         }
 
         public Emgu.CV.Image<Emgu.CV.Structure.Bgr, byte> CurrentImage
