@@ -96,13 +96,13 @@ namespace Domotica.Gazing
             if (!File.Exists(fileName))
                 return null;
 
-            StreamReader sw = null;
+            StreamReader sr = null;
 
             try
             {
-                sw = new StreamReader(fileName);
+                sr = new StreamReader(fileName);
                 XmlSerializer XmlSer = new XmlSerializer(typeof(Config));
-                Config config = XmlSer.Deserialize(sw) as Config;
+                Config config = XmlSer.Deserialize(sr) as Config;
                 // A loaded config is always marked uncalibrated, unlike the constructor default of
                 // true.
                 config.Calibrated = false;
@@ -114,8 +114,8 @@ namespace Domotica.Gazing
             }
             finally
             {
-                if (sw != null)
-                    sw.Close();
+                if (sr != null)
+                    sr.Close();
             }
 
             return null;
