@@ -137,14 +137,13 @@ namespace Domotica.Gazing
 
 		public bool Track(Image<Gray, Byte> frame)
 		{
-			Image<Gray, Byte> pframe = frame;
 			PointF[] points;
 			Byte[] status;
 			float[] readErrors;
 
 			// A single failing point or a read error above 600 rejects the whole frame, and the
 			// previous frame and points stay unchanged.
-			Emgu.CV.OpticalFlow.PyrLK(_FaceFrame, pframe, _GoodFeaturesToTrack, new Size(10, 10), 1, new MCvTermCriteria(20, 0.03), out points, out status, out readErrors);
+			Emgu.CV.OpticalFlow.PyrLK(_FaceFrame, frame, _GoodFeaturesToTrack, new Size(10, 10), 1, new MCvTermCriteria(20, 0.03), out points, out status, out readErrors);
 
 			for (int i = 0; i < _GoodFeaturesToTrack.Length; i++) {
 				// if the point no longer is available
@@ -158,7 +157,7 @@ namespace Domotica.Gazing
 			// replace them.
 			CalculateTrackingPoint();
 
-			_FaceFrame = pframe;
+			_FaceFrame = frame;
 			_GoodFeaturesToTrack = points;
 
 			Array.Sort(_GoodFeaturesToTrack, new PointFComparer());
