@@ -59,7 +59,7 @@ namespace Domotica.Gazing
             _CameraCursor = new GazeCursorForm();
             _CameraCursor.Show();
             _Clicker = new GazeClicker(this, _Config);
-            _Calibrator = new Domotica.Gazing.Calibration.Calibrator(_Config);
+            _Calibrator = new Calibrator(_Config);
             StartCapture();
         }
 

@@ -47,14 +47,14 @@ namespace Domotica.Gazing.Calibration
             l.Add(new ProcessWait(500));
             l.Add(new ProcessFormMove(screen.TopLeft(this.Calibrator.Form), 1000));
             l.Add(new ProcessSetFormBottomText("Look at me"));
-            l.Add(new ProcessGazeClick(new ProcessGazeClickCallBack(screen.SetTrackPointTopLeft)));
+            l.Add(new ProcessGazeClick(screen.SetTrackPointTopLeft));
 
             l.Add(new ProcessSetFormBottomText(""));
             l.Add(new ProcessSetFormMiddleText("Follow me"));
             l.Add(new ProcessWait(500));
             l.Add(new ProcessFormMove(screen.BottomRight(this.Calibrator.Form), 2000));
             l.Add(new ProcessSetFormBottomText("Look at me"));
-            l.Add(new ProcessGazeClick(new ProcessGazeClickCallBack(screen.SetTrackPointBottomRight)));
+            l.Add(new ProcessGazeClick(screen.SetTrackPointBottomRight));
         }
     }
 }
